@@ -1,0 +1,7 @@
+namespace QuareFen.Configuration.Core
+{
+    internal interface IDynamicWriter
+    {
+        void Write(TreeNode treeNode, object value);
+    }
+}

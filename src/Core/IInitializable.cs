@@ -1,0 +1,9 @@
+namespace QuareFen.Configuration.Core
+{
+    internal interface IInitializable
+    {
+        bool IsInitialized { get; }
+
+        void Initialize();
+    }
+}

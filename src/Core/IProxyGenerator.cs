@@ -1,0 +1,7 @@
+namespace QuareFen.Configuration.Core
+{
+    internal interface IProxyGenerator
+    {
+        object CreateProxy(TreeNode owner, IProxyRepository proxyRepository);
+    }
+}

@@ -1,0 +1,7 @@
+namespace QuareFen.Configuration.Core
+{
+    internal interface ISettingsRoot
+    {
+        void VerifyIsOpen();
+    }
+}

@@ -1,0 +1,11 @@
+namespace QuareFen.Configuration
+{
+    internal enum InvocationType
+    {
+        PropertyGet,
+        PropertySet,
+        Method,
+        EventAdd,
+        EventRemove
+    }
+}

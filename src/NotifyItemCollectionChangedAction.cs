@@ -1,0 +1,8 @@
+namespace QuareFen.Configuration
+{
+    public enum NotifyItemCollectionChangedAction
+    {
+        Add,
+        Remove
+    }
+}
