@@ -129,8 +129,7 @@ namespace QuareFen.Configuration.Core
         }
 
         /// <summary>
-        /// Scans every item without stopping early and returns the last match. The length is read
-        /// again on each pass.
+        /// Returns the first match. The length is read again on each pass.
         /// </summary>
         private TreeNode Find(object value)
         {
@@ -140,7 +139,7 @@ namespace QuareFen.Configuration.Core
             {
                 itemTreeNode = TreeNodeAt(i);
                 if (Equals(Reader.Read(itemTreeNode), value))
-                    match = itemTreeNode;
+                    return itemTreeNode;
             }
 
             return match;
