@@ -39,10 +39,10 @@ namespace QuareFen.Configuration
 
         public JsonFileStore(ILogger logger, string fileName)
         {
-            // FileName holds the absolute path, but SettingsFile is built from the path as it was
-            // given.
+            // SettingsFile is built from the absolute path, so a bare file name watches the working
+            // folder.
             FileName = Path.GetFullPath(fileName);
-            jsonFile = new SettingsFile(fileName);
+            jsonFile = new SettingsFile(FileName);
             jsonFile.FileChanged += JsonFile_FileChanged;
             this.logger = logger;
         }

@@ -82,9 +82,9 @@ namespace QuareFen.Configuration
 
 		protected TypeInfo GetTypeInfo(Type type)
 		{
-			// Results are never added to typeInfoCache, so CreateTypeInfo runs on every miss.
+			// CreateTypeInfo runs once per type; its result is kept in typeInfoCache.
 			if (!typeInfoCache.TryGetValue(type, out TypeInfo typeInfo))
-				typeInfo = CreateTypeInfo(type);
+				typeInfoCache.Add(type, typeInfo = CreateTypeInfo(type));
 
 			return typeInfo;
 		}

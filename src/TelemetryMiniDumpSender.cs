@@ -12,8 +12,8 @@ namespace QuareFen.Configuration
         private static readonly Random Random = new Random();
 
         /// <summary>
-        /// Returns false in every case, including when a dump is sent. sampleRate 0.1 sends about
-        /// one call in ten; 0 never sends.
+        /// Returns whether a dump was sent. sampleRate 0.1 sends about one call in ten; 0 never
+        /// sends.
         /// </summary>
         public static bool TrySend(Process process, string message, SeverityLevel severityLevel,
             double sampleRate = 0.1)
@@ -27,13 +27,13 @@ namespace QuareFen.Configuration
 
             if (Random.NextDouble() < sampleRate)
             {
-                Send(process, message, severityLevel);
+                result = Send(process, message, severityLevel);
             }
 
             return result;
         }
 
-        private static void Send(Process process, string message, SeverityLevel severityLevel)
+        private static bool Send(Process process, string message, SeverityLevel severityLevel)
         {
             // A GUID name keeps concurrent dumps from sharing a file.
             string filePath = Path.Combine(Path.GetTempPath(), $"telemetry_mini_dump_{Guid.NewGuid()}.dmp");
@@ -47,6 +47,7 @@ namespace QuareFen.Configuration
                         MsTelemetry.Instance.SendMessage($"{message} (with mini dump)", severityLevel,
                             false);
                     });
+                    return true;
                 }
             }
             catch (Exception e)
@@ -75,6 +76,8 @@ namespace QuareFen.Configuration
                 {
                 }
             }
+
+            return false;
         }
     }
 }
