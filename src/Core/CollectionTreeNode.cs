@@ -133,7 +133,6 @@ namespace QuareFen.Configuration.Core
         /// </summary>
         private TreeNode Find(object value)
         {
-            TreeNode match = null;
             TreeNode itemTreeNode = null;
             for (var i = 0; i < ReadLength(); i++)
             {
@@ -142,7 +141,7 @@ namespace QuareFen.Configuration.Core
                     return itemTreeNode;
             }
 
-            return match;
+            return null;
         }
 
         /// <summary>
