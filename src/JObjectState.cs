@@ -163,11 +163,12 @@ namespace QuareFen.Configuration
             }
             else if (value == SpecialValue.NullableNull)
             {
-                // SpecialValue.NullableNull cannot be assigned to JValue
-                if (SelectToken(propertyPath).currentToken is JValue current)
+                // SpecialValue.NullableNull cannot be assigned to JValue; the property gets a null
+                // JValue instead, which raises the JObject's change event like the value branch.
+                if (SelectToken(propertyPath).currentToken is JValue current && current.Parent is JProperty property)
                 {
-                    // This branch always returns false, even when a value was cleared.
-                    current.Value = null;
+                    property.Value = JValue.CreateNull();
+                    changed = true;
                 }
             }
             else if (value == null && IsParentArray(propertyPath, propertyPath.Count - 1) == false)

@@ -153,6 +153,7 @@ namespace QuareFen.Configuration.Tests
             t.Settings.Open((factory, r) =>
             {
                 r.AutoSave = true;
+                r.Zoom = 1.5;
                 r.Window.Width = 5;
                 r.RecentFolders.Add("a");
                 r.Servers.Add(factory.Create<IServerSettings>());
@@ -163,10 +164,11 @@ namespace QuareFen.Configuration.Tests
             t.Settings.Open(r =>
             {
                 r.RecentFolders.Remove("a");
+                r.Zoom = null;
                 server.Address = "db.local";
             });
 
-            Assert.Equal(new[] { "AutoSave", "Window.Width", "RecentFolders Add", "RecentFolders Remove", "Server.Address" }, events);
+            Assert.Equal(new[] { "AutoSave", "Zoom", "Window.Width", "RecentFolders Add", "RecentFolders Remove", "Zoom", "Server.Address" }, events);
         }
 
         [Fact]
