@@ -221,7 +221,7 @@ namespace QuareFen.Configuration
                             // a following path item then finds no JObject and creates nothing.
                             if (parentType == SchemaPropertyType.Object || parentType == SchemaPropertyType.Array)
                             {
-                                ((JObject)containerToken).Add(currentItem.Name, currentToken);
+                                ((JObject)containerToken)[currentItem.Name] = currentToken;
                             }
                         }
                         else

@@ -42,7 +42,7 @@ namespace QuareFen.Configuration.Tests
         [Fact]
         public void J2_Open_and_OpenAsync_write_the_changes_to_the_file()
         {
-            using var t = new TestSettings();
+            using var t = new TestSettings(@"{""UserName"":{""old"":1}}");
             var root = t.Settings.ReadOnly;
 
             t.Settings.Open(r =>
