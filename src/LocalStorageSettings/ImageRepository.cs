@@ -54,7 +54,7 @@ namespace QuareFen.Configuration.LocalStorageSettings
             var dataKey = new Key(Data, data.Account);
             var uriKey = new Key(Uri, data.Account);
             var lastModifiedKey = new Key(LastModified, data.Account);
-            var items = new Dictionary<Key, object> { { dataKey, data.Data }, { uriKey, data.Uri }, { lastModifiedKey, data.LastModifiedDate } };
+            var items = new Dictionary<Key, object> { { dataKey, data.Data }, { uriKey, data.Uri }, { lastModifiedKey, data.LastModifiedDate.Ticks } };
             // All three keys go in one SetValues call, in the order of the key array.
             keyValueService.SetValues(new KeyValueEnumerable(new[] { dataKey, uriKey, lastModifiedKey }, items));
         }
