@@ -68,6 +68,7 @@ namespace QuareFen.Configuration
                 catch (Exception e)
                 {
                     logger.LogError(string.Empty, e);
+                    Content = null;
                 }
 
                 if (Content == null)
