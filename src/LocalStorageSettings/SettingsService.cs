@@ -408,7 +408,7 @@ namespace QuareFen.Configuration.LocalStorageSettings
             {
                 lock (syncRoot)
                 {
-                    long ticks = DateTime.Now.Ticks; // unit = 100ns
+                    long ticks = DateTime.UtcNow.Ticks; // unit = 100ns
                     RemoveExpiredEntries(ticks);
                     AddInternal(ticks, keys);
                 }
