@@ -13,7 +13,7 @@ namespace QuareFen.Configuration
         /// </summary>
         public static bool IsArray(JToken jToken)
         {
-            return (((jToken as JObject)?.Property(ArrayPropertyName))?.Value as JValue)?.Value.Equals(true) ?? false;
+            return (((jToken as JObject)?.Property(ArrayPropertyName))?.Value as JValue)?.Value?.Equals(true) ?? false;
         }
     }
 }
