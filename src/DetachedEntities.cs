@@ -14,7 +14,7 @@ namespace QuareFen.Configuration
         /// <summary>
         /// Tree nodes here have no parent, so this table is the only link from a proxy to its node.
         /// </summary>
-        readonly IProxyGenerator proxyFactory;
+        readonly IProxyGenerator proxyGenerator;
         readonly ITypeInfoProvider typeInfoProvider;
         /// <summary>
         /// Entries are keyed weakly by the proxy instance: once the caller drops every reference,
@@ -22,9 +22,9 @@ namespace QuareFen.Configuration
         /// </summary>
         readonly ConditionalWeakTable<object, TreeNode> weakDictionary = new ConditionalWeakTable<object, TreeNode>();
 
-        public DetachedEntities(IProxyGenerator proxyFactory, ITypeInfoProvider typeInfoProvider)
+        public DetachedEntities(IProxyGenerator proxyGenerator, ITypeInfoProvider typeInfoProvider)
         {
-            this.proxyFactory = proxyFactory;
+            this.proxyGenerator = proxyGenerator;
             this.typeInfoProvider = typeInfoProvider;
         }
 
@@ -40,13 +40,13 @@ namespace QuareFen.Configuration
 
             if (typeInfo.IsCollection)
             {
-                var node = new CollectionTreeNode(name, null, typeInfo.Type, typeInfo.CollectionItemType, proxyFactory, this, typeInfoProvider);
+                var node = new CollectionTreeNode(name, null, typeInfo.Type, typeInfo.CollectionItemType, proxyGenerator, this, typeInfoProvider);
                 node.Initialize();
                 treeNode = node;
             }
             else if (typeInfo.IsInterface)
             {
-                var node = new ObjectTreeNode(name, null, typeInfo.Type, proxyFactory, this);
+                var node = new ObjectTreeNode(name, null, typeInfo.Type, proxyGenerator, this);
                 node.Initialize();
                 treeNode = node;
             }

@@ -76,7 +76,7 @@ namespace QuareFen.Configuration
 
         void INotifyChangedPropagator.RaisePropertyChanged(NotifyChangedEventArgs args)
         {
-            // instead of constructing a reflected MethodInfo and caching it to invoke it on CPropagators instance, use our proxy infrastructure
+            // instead of constructing a reflected MethodInfo and caching it to invoke it on this instance, use our proxy infrastructure
 
             var invocation = new Invocation(InvocationType.Method, new object[] { args }, nameof(INotifyChangedPropagator.RaisePropertyChanged), this, notifyChangedPropagatorType);
             // Routed with INotifyChangedPropagator as declaring type so the interceptor can tell

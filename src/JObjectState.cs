@@ -496,7 +496,7 @@ namespace QuareFen.Configuration
         {
             ForEachJObjectRecursive(jToken, jObject =>
             {
-                UnsubcribeForChangeEvents(jObject);
+                UnsubscribeForChangeEvents(jObject);
             });
         }
 
@@ -506,17 +506,17 @@ namespace QuareFen.Configuration
             {
                 // Unsubscribing first keeps exactly one handler per JObject when the same subtree
                 // is subscribed more than once.
-                UnsubcribeForChangeEvents(jObject);
-                SubcribeForChangeEvents(jObject);
+                UnsubscribeForChangeEvents(jObject);
+                SubscribeForChangeEvents(jObject);
             });
         }
 
-        private void UnsubcribeForChangeEvents(JObject jObject)
+        private void UnsubscribeForChangeEvents(JObject jObject)
         {
             jObject.CollectionChanged -= State_CollectionChanged;
         }
 
-        private void SubcribeForChangeEvents(JObject jObject)
+        private void SubscribeForChangeEvents(JObject jObject)
         {
             jObject.CollectionChanged += State_CollectionChanged;
         }
@@ -549,16 +549,16 @@ namespace QuareFen.Configuration
                     }
                     else if (e.Action == NotifyCollectionChangedAction.Replace)
                     {
-                        foreach (JToken newItem in e.OldItems.OfType<JToken>())
+                        foreach (JToken oldItem in e.OldItems.OfType<JToken>())
                         {
-                            RaisePropertyChangeForAllDescendants(path, newItem, false);
+                            RaisePropertyChangeForAllDescendants(path, oldItem, false);
                         }
                     }
                     else if (e.Action == NotifyCollectionChangedAction.Remove)
                     {
-                        foreach (JToken newItem in e.OldItems.OfType<JToken>())
+                        foreach (JToken oldItem in e.OldItems.OfType<JToken>())
                         {
-                            RaisePropertyChangeForAllDescendants(path, newItem, true);
+                            RaisePropertyChangeForAllDescendants(path, oldItem, true);
                         }
                     }
                     else if (e.Action == NotifyCollectionChangedAction.Reset)
@@ -587,7 +587,7 @@ namespace QuareFen.Configuration
                     }
                     else if (e.Action == NotifyCollectionChangedAction.Remove)
                     {
-                        foreach (JProperty newItem in e.OldItems.OfType<JProperty>())
+                        foreach (JProperty oldItem in e.OldItems.OfType<JProperty>())
                         {
                             NotifyChanged?.Invoke(this, new NotifyChangedEventArgs(propertyPath, NotifyItemCollectionChangedAction.Remove));
                         }

@@ -31,7 +31,7 @@ namespace QuareFen.Configuration
 
         private readonly SettingsFile jsonFile;
         private readonly ILogger logger;
-        private readonly JSonStreamSerializer jContainerSerializer = new JSonStreamSerializer();
+        private readonly JsonStreamSerializer jContainerSerializer = new JsonStreamSerializer();
         private int refreshFromFilePending = 0;
 
         private JObject lastWriteContent;

@@ -8,7 +8,7 @@ namespace QuareFen.Configuration.Core
     internal class CollectionTreeNode : TreeNode, IInitializable
     {
         private readonly Type elementType;
-        private readonly IProxyGenerator proxyFactory;
+        private readonly IProxyGenerator proxyGenerator;
         private readonly IProxyRepository proxyRepository;
         private readonly ITypeInfoProvider typeInfoProvider;
         private TypeInfo elementTypeInfo;
@@ -20,11 +20,11 @@ namespace QuareFen.Configuration.Core
         private int versionId; //increment whenever list is modified
 
         public CollectionTreeNode(string name, TreeNode parent, Type type, Type elementType,
-            IProxyGenerator proxyFactory, IProxyRepository proxyRepository, ITypeInfoProvider typeInfoProvider)
+            IProxyGenerator proxyGenerator, IProxyRepository proxyRepository, ITypeInfoProvider typeInfoProvider)
             : base(name, parent, type)
         {
             this.elementType = elementType;
-            this.proxyFactory = proxyFactory;
+            this.proxyGenerator = proxyGenerator;
             this.proxyRepository = proxyRepository;
             this.typeInfoProvider = typeInfoProvider;
         }
@@ -43,7 +43,7 @@ namespace QuareFen.Configuration.Core
         public void Initialize()
         {
             ClearTreeNodeMap();
-            Instance = proxyFactory.CreateProxy(this, proxyRepository);
+            Instance = proxyGenerator.CreateProxy(this, proxyRepository);
             elementTypeInfo = typeInfoProvider.GetTypeInfo(elementType);
             IsInitialized = true;
         }
@@ -86,7 +86,7 @@ namespace QuareFen.Configuration.Core
 
         private TreeNode CreateTreeNode(string uid)
         {
-            TreeNode treeNode = TreeNodeFactory.CreateNode(uid, this, elementTypeInfo, proxyFactory, proxyRepository, typeInfoProvider);
+            TreeNode treeNode = TreeNodeFactory.CreateNode(uid, this, elementTypeInfo, proxyGenerator, proxyRepository, typeInfoProvider);
             treeNodeMap.Add(treeNode);
             return treeNode;
         }

@@ -5,24 +5,24 @@ namespace QuareFen.Configuration.Core
     /// Node represents value of custom class
     internal sealed class ObjectTreeNode : TreeNode, IInitializable
     {
-        private readonly IProxyGenerator proxyFactory;
+        private readonly IProxyGenerator proxyGenerator;
         private readonly IProxyRepository proxyRepository;
 
         public bool IsInitialized { get; private set; }
 
         public override SchemaPropertyType Type => SchemaPropertyType.Object;
 
-        public ObjectTreeNode(string name, TreeNode parent, Type interfaceType, IProxyGenerator proxyFactory, 
+        public ObjectTreeNode(string name, TreeNode parent, Type interfaceType, IProxyGenerator proxyGenerator, 
             IProxyRepository proxyRepository) 
             : base(name, parent, interfaceType)
         {
-            this.proxyFactory = proxyFactory;
+            this.proxyGenerator = proxyGenerator;
             this.proxyRepository = proxyRepository;
         }
 
         public void Initialize()
         {
-            Instance = proxyFactory.CreateProxy(this, proxyRepository);
+            Instance = proxyGenerator.CreateProxy(this, proxyRepository);
             IsInitialized = true;
         }
 

@@ -79,9 +79,9 @@ namespace QuareFen.Configuration.Core
         /// <summary>
         /// Changing Parent also changes which Reader and Writer this node resolves.
         /// </summary>
-        public void Attach(TreeNode rbox)
+        public void Attach(TreeNode parent)
         {
-            Parent = rbox;
+            Parent = parent;
         }
 
         public void Detach()

@@ -32,13 +32,13 @@ namespace QuareFen.Configuration.LocalStorageSettings
 
             var dataKey = new Key(Data, account);
             var uriKey = new Key(Uri, account);
-            var lastModifieryKey = new Key(LastModified, account);
-            IReadOnlyDictionary<Key, object> keyValues = keyValueService.GetValues(new[] { dataKey, uriKey, lastModifieryKey });
+            var lastModifiedKey = new Key(LastModified, account);
+            IReadOnlyDictionary<Key, object> keyValues = keyValueService.GetValues(new[] { dataKey, uriKey, lastModifiedKey });
 
             // Returns null unless all three keys are present; a partial set counts as no image.
             if (keyValues.TryGetValue(dataKey, out object data)
                 && keyValues.TryGetValue(uriKey, out object uri)
-                && keyValues.TryGetValue(lastModifieryKey, out object lastModified))
+                && keyValues.TryGetValue(lastModifiedKey, out object lastModified))
             {
                 long tr = (long)lastModified;
                 // The stored tick count is read back with UTC kind.

@@ -5,9 +5,9 @@ using System.Text;
 
 namespace QuareFen.Configuration
 {
-	internal class JSonStreamSerializer
+	internal class JsonStreamSerializer
 	{
-		public JSonStreamSerializer()
+		public JsonStreamSerializer()
 		{
 			this.serializer = JsonSerializer.Create();
 		}
