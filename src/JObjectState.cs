@@ -126,7 +126,7 @@ namespace QuareFen.Configuration
                     else if (currentItem.Type == SchemaPropertyType.Array)
                     {
                         result = new JObject();
-                        result["$array"] = true;
+                        result[Schema.ArrayPropertyName] = true;
                     }
 
                     containerCasted[currentItem.Name] = result;
@@ -303,7 +303,7 @@ namespace QuareFen.Configuration
                     if (index < currentTokenCasted.Count - 1 /* substract $array */)
                     {
                         result = true;
-                        uid = currentTokenCasted.Properties().Where(p => p.Name != "$array").ElementAt(index)?.Name;
+                        uid = currentTokenCasted.Properties().Where(p => p.Name != Schema.ArrayPropertyName).ElementAt(index)?.Name;
                     }
                     else
                     {
@@ -573,7 +573,7 @@ namespace QuareFen.Configuration
                 else
                 {
                     //NOTIFY THAT A NEW ARRAY WAS ADDED OR REMOVED
-                    path.AddFirst("%%collectionChanged%%");
+                    path.AddFirst(Schema.CollectionChangedPathItem);
                     var propertyPath = new Stack<string>(path);
 
                     if (e.Action == NotifyCollectionChangedAction.Add)

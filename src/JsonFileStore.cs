@@ -181,7 +181,7 @@ namespace QuareFen.Configuration
         private JObject FixArray(JArray jArray)
         {
             JObject oContainer = new JObject();
-            oContainer[$"$array"] = true;
+            oContainer[Schema.ArrayPropertyName] = true;
 
             for (int i = 0; i < jArray.Count; i++)
             {

@@ -391,7 +391,7 @@ namespace QuareFen.Configuration.LocalStorageSettings
             /// <summary>
             /// One tick is 100 ns, so 60 s is 60 × 10,000,000 = 600,000,000 ticks.
             /// </summary>
-            private const long lookbackTimeIntervalInTicks = 600000000; // 60 secs
+            private const long lookbackTimeIntervalInTicks = TimeSpan.TicksPerMinute; // 60 secs
 
             private SortedDictionary<long, Dictionary<Key, int>> ticksToKeysMap =
                 new SortedDictionary<long, Dictionary<Key, int>>();
