@@ -641,7 +641,7 @@ namespace QuareFen.Configuration
         {
             var jTokenSender = (JToken)sender;
             var basePropertyPath = jTokenSender.GenerateStringPath(e.PropertyName);
-            if (!Schema.IsArray((JToken)sender))
+            if (!Schema.IsArray(jTokenSender))
             {
                 NotifyChanged?.Invoke(this, new NotifyChangedEventArgs(new Stack<string>(basePropertyPath)));
             }

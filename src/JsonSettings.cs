@@ -206,7 +206,7 @@ namespace QuareFen.Configuration
 			}
 
 			// Raised after IsOpen is reset so handlers can call Open again.
-			this.memoryStore?.RaiseDeferredPropertyChangedEvents();
+			this.memoryStore.RaiseDeferredPropertyChangedEvents();
 			return Task.CompletedTask;
 		}
 		

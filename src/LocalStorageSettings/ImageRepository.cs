@@ -40,9 +40,8 @@ namespace QuareFen.Configuration.LocalStorageSettings
                 && keyValues.TryGetValue(uriKey, out object uri)
                 && keyValues.TryGetValue(lastModifiedKey, out object lastModified))
             {
-                long tr = (long)lastModified;
                 // The stored tick count is read back with UTC kind.
-                DateTime lastModifiedTime = new DateTime(tr, DateTimeKind.Utc);
+                DateTime lastModifiedTime = new DateTime((long)lastModified, DateTimeKind.Utc);
                 return new ImageData(account, (string)uri, (byte[])data, lastModifiedTime);
             }
 

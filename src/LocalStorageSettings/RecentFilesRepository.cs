@@ -121,7 +121,7 @@ namespace QuareFen.Configuration.LocalStorageSettings
                 var recentSettings = new RecentSettings();
                 if (keyValueLookup.TryGetValue(key, out object jsonData))
                 {
-                    recentSettings.JsonData = (string)keyValueLookup[key];
+                    recentSettings.JsonData = (string)jsonData;
                 }
 
                 action(recentSettings);
