@@ -29,20 +29,20 @@ var settingsPath = Path.Combine(folder, "settings.json");
 bool hadPlainArrays = File.Exists(settingsPath) && JObject.Parse(File.ReadAllText(settingsPath)).Descendants().OfType<JArray>().Any();
 using (var settings = new AppSettingsFile(logger, settingsPath))
 {
-    // J1, J6: the first read loads the file, rewriting plain arrays in the "$array" layout.
+    // The first read loads the file, rewriting plain arrays in the "$array" layout.
     var root = settings.ReadOnly;
-    Console.WriteLine("J1 read: " + Describe(root));
+    Console.WriteLine("ReadOnly: " + Describe(root));
     if (hadPlainArrays)
-        Console.WriteLine("J6 plain arrays rewritten in the \"$array\" layout: " + !JObject.Parse(File.ReadAllText(settingsPath)).Descendants().OfType<JArray>().Any());
+        Console.WriteLine("plain arrays rewritten in the \"$array\" layout: " + !JObject.Parse(File.ReadAllText(settingsPath)).Descendants().OfType<JArray>().Any());
 
-    // J4: every event is printed as it arrives.
+    // Every event is printed as it arrives.
     root.PropertyChanged += (s, e) => Console.WriteLine($"  event: PropertyChanged {e.PropertyName}");
     root.Window.PropertyChanged += (s, e) => Console.WriteLine($"  event: Window.PropertyChanged {e.PropertyName}");
     root.RecentFolders.CollectionChanged += (s, action) => Console.WriteLine($"  event: RecentFolders.CollectionChanged {action}");
     root.Servers.CollectionChanged += (s, action) => Console.WriteLine($"  event: Servers.CollectionChanged {action}");
 
-    // J2
-    Console.WriteLine("J2 Open:");
+    // Open and OpenAsync
+    Console.WriteLine("Open:");
     settings.Open(r =>
     {
         r.UserName = Environment.UserName;
@@ -51,16 +51,16 @@ using (var settings = new AppSettingsFile(logger, settingsPath))
         r.AutoSave = !r.AutoSave;
         r.Window.Width = r.Window.Width + 10;
     });
-    Console.WriteLine("J2 OpenAsync:");
+    Console.WriteLine("OpenAsync:");
     settings.OpenAsync(r => r.Zoom = r.Zoom == null ? 1.5 : null).GetAwaiter().GetResult();
-    Console.WriteLine("J2 after: " + Describe(root));
+    Console.WriteLine("after Open and OpenAsync: " + Describe(root));
     try
     {
         root.UserName = "outside";
     }
     catch (InvalidOperationException e)
     {
-        Console.WriteLine("J2 write outside Open: " + e.Message);
+        Console.WriteLine("write outside Open: " + e.Message);
     }
 
     var fileBefore = File.ReadAllText(settingsPath);
@@ -74,11 +74,11 @@ using (var settings = new AppSettingsFile(logger, settingsPath))
     }
     catch (InvalidOperationException e)
     {
-        Console.WriteLine($"J2 throwing action: {e.Message}; UserName is still {root.UserName}; file unchanged: {File.ReadAllText(settingsPath) == fileBefore}");
+        Console.WriteLine($"throwing action: {e.Message}; UserName is still {root.UserName}; file unchanged: {File.ReadAllText(settingsPath) == fileBefore}");
     }
 
-    // J3
-    Console.WriteLine("J3 collections:");
+    // Collections
+    Console.WriteLine("collections:");
     settings.Open((factory, r) =>
     {
         r.RecentFolders.Clear();
@@ -90,14 +90,14 @@ using (var settings = new AppSettingsFile(logger, settingsPath))
         r.Servers.Add(server);
         server.Address = "localhost:" + (8000 + root.FontSize);
     });
-    Console.WriteLine($"J3 RecentFolders ({root.RecentFolders.Count}): {string.Join(", ", root.RecentFolders)}");
-    Console.WriteLine($"J3 Servers ({root.Servers.Count}): {string.Join(", ", root.Servers.Select(s => s.Address))}");
+    Console.WriteLine($"RecentFolders ({root.RecentFolders.Count}): {string.Join(", ", root.RecentFolders)}");
+    Console.WriteLine($"Servers ({root.Servers.Count}): {string.Join(", ", root.Servers.Select(s => s.Address))}");
     root.Servers.First().PropertyChanged += (s, e) => Console.WriteLine($"  event: Servers[0].PropertyChanged {e.PropertyName}");
     settings.Open(r => r.Servers.First().Address += "/api");
     foreach (var (job, action) in new (string, Action<IAppSettings>)[]
     {
-        ("J3 add an attached object", r => r.Servers.Add(r.Servers.First())),
-        ("J3 change while enumerating", r => { foreach (var f in r.RecentFolders) r.RecentFolders.Add(f); }),
+        ("add an attached object", r => r.Servers.Add(r.Servers.First())),
+        ("change while enumerating", r => { foreach (var f in r.RecentFolders) r.RecentFolders.Add(f); }),
     })
     {
         try
@@ -110,17 +110,17 @@ using (var settings = new AppSettingsFile(logger, settingsPath))
         }
     }
 
-    // J5: another program rewrites the file; the owner thread reloads it while it pumps.
+    // Another program rewrites the file; the owner thread reloads it while it pumps.
     var json = JObject.Parse(File.ReadAllText(settingsPath));
     json["UserName"] = "changed by another program";
     json["Window"]["Width"] = 640;
     File.WriteAllText(settingsPath, json.ToString());
-    Console.WriteLine("J5 external change:");
+    Console.WriteLine("external change:");
     bool reloaded = context.PumpUntil(() => root.UserName == "changed by another program", TimeSpan.FromSeconds(10));
     context.PumpUntil(() => false, TimeSpan.FromMilliseconds(200));
-    Console.WriteLine($"J5 reloaded: {reloaded}; {Describe(root)}");
+    Console.WriteLine($"reloaded: {reloaded}; {Describe(root)}");
 
-    // J7
+    // Threads
     var worker = Task.Run(() =>
     {
         int ranOn = 0;
@@ -129,19 +129,19 @@ using (var settings = new AppSettingsFile(logger, settingsPath))
             ranOn = Environment.CurrentManagedThreadId;
             r.FontSize = r.FontSize + 1;
         });
-        Console.WriteLine($"J7 Open from worker thread {Environment.CurrentManagedThreadId} ran on thread {ranOn}");
+        Console.WriteLine($"Open from worker thread {Environment.CurrentManagedThreadId} ran on thread {ranOn}");
         try
         {
             _ = settings.ReadOnly;
         }
         catch (InvalidOperationException e)
         {
-            Console.WriteLine("J7 ReadOnly from worker thread: " + e.Message);
+            Console.WriteLine("ReadOnly from worker thread: " + e.Message);
         }
     });
     context.PumpUntil(() => worker.IsCompleted, TimeSpan.FromSeconds(10));
     worker.GetAwaiter().GetResult();
-    Console.WriteLine($"J7 owner thread {Environment.CurrentManagedThreadId}; FontSize {root.FontSize}");
+    Console.WriteLine($"owner thread {Environment.CurrentManagedThreadId}; FontSize {root.FontSize}");
 }
 
 // Local storage
@@ -149,30 +149,30 @@ var databasePath = Path.Combine(folder, "local.db");
 using (var repository = new SettingsRepository(databasePath, false, null))
 {
     repository.Error += (s, e) => Console.WriteLine("  Error event: " + e.Exception.Message);
-    repository.WriteThresholdReached += (s, keys) => Console.WriteLine("L3 WriteThresholdReached: " + string.Join(", ", keys));
+    repository.WriteThresholdReached += (s, keys) => Console.WriteLine("WriteThresholdReached: " + string.Join(", ", keys));
 
-    // L1
+    // Typed settings
     var earlier = repository.Load<LocalSettings>(DataLoadingMode.Eager);
-    Console.WriteLine($"L1 loaded (Eager): user {earlier.User}, runs {earlier.Runs}, theme {earlier.Theme}");
+    Console.WriteLine($"loaded (Eager): user {earlier.User}, runs {earlier.Runs}, theme {earlier.Theme}");
     repository.Store<LocalSettings>(null);
     var cleared = repository.Load<LocalSettings>();
-    Console.WriteLine($"L1 after Store(null) (Lazy): user {cleared.User}, runs {cleared.Runs}, theme {cleared.Theme}");
+    Console.WriteLine($"after Store(null) (Lazy): user {cleared.User}, runs {cleared.Runs}, theme {cleared.Theme}");
     repository.LoadAndStore<LocalSettings>(s => s.Runs = earlier.Runs + 1);
     repository.LoadAndStoreAtomic<LocalSettings>(s => s.User = Environment.UserName);
     var stored = repository.Load<LocalSettings>();
     stored.Theme = earlier.Theme == Theme.Dark ? Theme.Light : Theme.Dark;
     repository.Store(stored);
     var reloaded = repository.Load<LocalSettings>(DataLoadingMode.Eager);
-    Console.WriteLine($"L1 stored: user {reloaded.User}, runs {reloaded.Runs}, theme {reloaded.Theme}");
+    Console.WriteLine($"stored: user {reloaded.User}, runs {reloaded.Runs}, theme {reloaded.Theme}");
     var lastRunKey = new Key("last-run", LocalSettings.Category);
-    Console.WriteLine("L1 TryLoadValue last-run: " + (repository.TryLoadValue(lastRunKey, out DateTime lastRun) ? lastRun.ToString("O") : "none"));
+    Console.WriteLine("TryLoadValue last-run: " + (repository.TryLoadValue(lastRunKey, out DateTime lastRun) ? lastRun.ToString("O") : "none"));
 
-    // L2
+    // Subscriptions
     int notifications = 0;
     var subscription = repository.SubscribeForValueChanges(LocalSettings.Category, names =>
     {
         notifications++;
-        Console.WriteLine($"L2 changed keys on thread {Environment.CurrentManagedThreadId}: {string.Join(", ", names)}");
+        Console.WriteLine($"changed keys on thread {Environment.CurrentManagedThreadId}: {string.Join(", ", names)}");
     }, context);
     using (repository.SubscribeForValueChanges(LocalSettings.Category, names => throw new InvalidOperationException("a handler failed")))
     {
@@ -183,45 +183,45 @@ using (var repository = new SettingsRepository(databasePath, false, null))
     subscription.Dispose();
     repository.StoreValue(lastRunKey, DateTime.UtcNow);
     context.PumpUntil(() => false, TimeSpan.FromMilliseconds(200));
-    Console.WriteLine($"L2 notifications after the token was disposed: {notifications - 1}");
+    Console.WriteLine($"notifications after the token was disposed: {notifications - 1}");
 
-    // L3
+    // Write statistics
     for (int i = 0; i < 100; i++)
         repository.StoreValue(new Key("counter", "Statistics"), i);
 }
 
-// L4
+// Images
 using (var images = new ImageRepository(databasePath))
 {
     var image = images.GetImage("alice");
-    Console.WriteLine("L4 earlier image: " + (image == null ? "none" : $"{image.Uri}, {image.Data.Length} bytes, {image.LastModifiedDate:O}"));
+    Console.WriteLine("earlier image: " + (image == null ? "none" : $"{image.Uri}, {image.Data.Length} bytes, {image.LastModifiedDate:O}"));
     images.SaveImage(new ImageData("alice", "https://example.org/alice.png", new byte[] { 1, 2, 3 }, DateTime.UtcNow));
     image = images.GetImage("alice");
-    Console.WriteLine($"L4 image: {image.Uri}, {image.Data.Length} bytes, {image.LastModifiedDate:O}");
+    Console.WriteLine($"image: {image.Uri}, {image.Data.Length} bytes, {image.LastModifiedDate:O}");
 }
 
-// L5
+// Recent files
 using (var recentFiles = new RecentFilesRepository(databasePath))
 {
-    Console.WriteLine("L5 earlier: " + recentFiles.GetAllData("alice"));
+    Console.WriteLine("earlier recent files: " + recentFiles.GetAllData("alice"));
     recentFiles.SaveLocalRecentData("alice", r => r.JsonData = $"[\"{folder}\"]");
     recentFiles.SaveCloudRecentData("alice", r => r.JsonData = "[\"cloud/report.docx\"]");
     recentFiles.SaveCloudFavoriteData("alice", r => r.JsonData = "[\"cloud/plan.docx\"]");
-    Console.WriteLine($"L5 local {recentFiles.GetLocalRecentData("alice")}, cloud {recentFiles.GetCloudRecentData("alice")}, favorites {recentFiles.GetCloudFavoriteData("alice")}");
-    Console.WriteLine("L5 all: " + recentFiles.GetAllData("alice"));
+    Console.WriteLine($"local {recentFiles.GetLocalRecentData("alice")}, cloud {recentFiles.GetCloudRecentData("alice")}, favorites {recentFiles.GetCloudFavoriteData("alice")}");
+    Console.WriteLine("GetAllData: " + recentFiles.GetAllData("alice"));
 }
 
-// T1
+// Telemetry
 using (var process = Process.GetCurrentProcess())
 {
-    Console.WriteLine("T1 TrySend: " + TelemetryMiniDumpSender.TrySend(process, "example", SeverityLevel.Information, 1));
+    Console.WriteLine("TrySend: " + TelemetryMiniDumpSender.TrySend(process, "example", SeverityLevel.Information, 1));
     try
     {
         TelemetryMiniDumpSender.TrySend(process, "example", SeverityLevel.Information, 2);
     }
     catch (ArgumentException e)
     {
-        Console.WriteLine("T1 sampleRate 2: " + e.Message);
+        Console.WriteLine("sampleRate 2: " + e.Message);
     }
 }
 

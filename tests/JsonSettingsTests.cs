@@ -14,7 +14,7 @@ namespace QuareFen.Configuration.Tests
     public class JsonSettingsTests
     {
         [Fact]
-        public void J1_ReadOnly_reads_typed_values_defaults_json_names_and_nested_objects()
+        public void ReadOnly_reads_typed_values_defaults_json_names_and_nested_objects()
         {
             using var t = new TestSettings(@"{ ""UserName"": ""alice"", ""Theme"": 1, ""Zoom"": 2.5, ""auto_save"": true, ""AutoSave"": false, ""Window"": { ""Width"": 1024 } }");
             var root = t.Settings.ReadOnly;
@@ -40,7 +40,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void J2_Open_and_OpenAsync_write_the_changes_to_the_file()
+        public void Open_and_OpenAsync_write_the_changes_to_the_file()
         {
             using var t = new TestSettings(@"{""UserName"":{""old"":1}}");
             var root = t.Settings.ReadOnly;
@@ -79,7 +79,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void J3_collections_of_values_and_of_detached_objects()
+        public void Collections_of_values_and_of_detached_objects()
         {
             using var t = new TestSettings();
             var root = t.Settings.ReadOnly;
@@ -141,7 +141,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void J4_an_Open_that_changed_values_raises_the_proxies_events_after_it()
+        public void An_Open_that_changed_values_raises_the_proxies_events_after_it()
         {
             using var t = new TestSettings();
             var root = t.Settings.ReadOnly;
@@ -172,7 +172,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void J5_a_file_rewritten_by_another_program_is_reloaded_with_its_events()
+        public void A_file_rewritten_by_another_program_is_reloaded_with_its_events()
         {
             using var t = new TestSettings(@"{""UserName"":""alice""}");
             var root = t.Settings.ReadOnly;
@@ -189,7 +189,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void J6_plain_arrays_are_read_and_rewritten_in_the_array_layout()
+        public void Plain_arrays_are_read_and_rewritten_in_the_array_layout()
         {
             using var t = new TestSettings(@"{""RecentFolders"":[""a"",""b""],""Servers"":[{""Address"":""db.local""}]}");
             var root = t.Settings.ReadOnly;
@@ -203,7 +203,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void J7_Open_from_another_thread_runs_on_the_owner_thread()
+        public void Open_from_another_thread_runs_on_the_owner_thread()
         {
             using var t = new TestSettings();
             var root = t.Settings.ReadOnly;

@@ -28,7 +28,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void L1_settings_load_with_defaults_and_store_only_the_keys_that_were_set()
+        public void Settings_load_with_defaults_and_store_only_the_keys_that_were_set()
         {
             var loaded = repository.Load<LocalSettings>();
             Assert.Equal(("guest", 0, Theme.Light), (loaded.User, loaded.Runs, loaded.Theme));
@@ -68,7 +68,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void L2_subscribers_get_the_changed_key_names_on_their_context_until_disposed()
+        public void Subscribers_get_the_changed_key_names_on_their_context_until_disposed()
         {
             var context = new OwnerThreadContext();
             var received = new List<string>();
@@ -92,7 +92,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void L3_a_key_written_100_times_within_a_minute_is_reported()
+        public void A_key_written_100_times_within_a_minute_is_reported()
         {
             var reported = new List<Key>();
             repository.WriteThresholdReached += (s, keys) => reported.AddRange(keys);
@@ -107,7 +107,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void L4_an_image_is_saved_and_read_back_per_account()
+        public void An_image_is_saved_and_read_back_per_account()
         {
             using var images = new ImageRepository(DatabasePath);
             var modified = new DateTime(2026, 12, 1, 8, 30, 0, DateTimeKind.Utc);
@@ -122,7 +122,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void L5_recent_files_are_saved_and_read_per_kind_and_account()
+        public void Recent_files_are_saved_and_read_per_kind_and_account()
         {
             using var recentFiles = new RecentFilesRepository(DatabasePath);
             recentFiles.SaveLocalRecentData("alice", r => r.JsonData = "[1]");

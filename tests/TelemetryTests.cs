@@ -26,7 +26,7 @@ namespace QuareFen.Configuration.Tests
         }
 
         [Fact]
-        public void T1_TrySend_captures_and_sends_a_mini_dump()
+        public void TrySend_captures_and_sends_a_mini_dump()
         {
             using var process = Process.GetCurrentProcess();
             bool sent = false;
